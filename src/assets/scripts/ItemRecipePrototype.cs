@@ -1,0 +1,5 @@
+public class ItemRecipePrototype
+{
+    public int cost;
+    public ResearchId requiredResearch = ResearchId.Base;
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class WireframeData : MonoBehaviour
+{
+    public Mesh triangleMesh;
+}
