@@ -67,12 +67,12 @@ public class PipeVisionInteractionMode : InteractionMode {
 				viewMoved = true;
 				entryControllerPosition = controller.transform.position;
                 controller.computeLookDownAtFromBehind(
-					scenePosition: controller.fakePosition,
+					playerPosition: controller.fakePosition,
 					height: entryCameraHeight,
 					distanceBehind: entryCameraDistanceBehind,
-					lookAt: controller.fakePosition + Vector3.up * (playerHeadHeight + entryLookAboveHead),
-					outPosition: out targetControllerPosition,
-					outViewAngles: out Vector2 viewAngles);
+					lookTarget: controller.fakePosition + Vector3.up * (playerHeadHeight + entryLookAboveHead),
+					controllerPosition: out targetControllerPosition,
+					angles: out Vector2 viewAngles);
 				totalViewDelta = viewAngles - viewAnglesBeforeEntry;
 				appliedViewDelta = Vector2.zero;
 				zoomOutState = ZoomOutState.Waiting;

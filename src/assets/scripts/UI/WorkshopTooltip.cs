@@ -188,11 +188,11 @@ public class WorkshopTooltip : TooltipElement
         var order = new List<(FluidPrototypeId fluidType, ConnectionPointType type)>();
         foreach (var conn in connections)
         {
-            if (conn.staticItemType == FluidPrototypeId.NONE)
+            if (conn.staticItemType == FluidPrototypeId.None)
                 continue;
             // Only Input and Back connections are counted.
             bool isInput = conn.connectionType == ConnectionPointType.Input;
-            bool isOutput = conn.connectionType == ConnectionPointType.Back;
+            bool isOutput = conn.connectionType == ConnectionPointType.Output;
             if (!isInput && !isOutput)
                 continue;
             var key = (conn.staticItemType, conn.connectionType);
