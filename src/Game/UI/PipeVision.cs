@@ -302,7 +302,7 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
         Blitter.BlitTexture(context.cmd, data.renderBuffer, new Vector4(1, 1, 0, 0), resolveColorsMaterial, 0);
     }
 
-    void recordScannerPoints(RenderGraph renderGraph, UniversalResourceData resourceData, UniversalCameraData cameraData, TextureHandle pipesDepthHandle)
+    unsafe void recordScannerPoints(RenderGraph renderGraph, UniversalResourceData resourceData, UniversalCameraData cameraData, TextureHandle pipesDepthHandle)
     {
         ScannerDrawRanges range = scannerPointsPrebake.stepFill(camera.transform.position, scannerPointsBatch.points, 300000, out int wanted);
         if (wanted > 300000 && !warnedAboutPointOverflow)

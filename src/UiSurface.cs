@@ -1,0 +1,1 @@
+public enum UiSurface { Hud, EscapeMenu }

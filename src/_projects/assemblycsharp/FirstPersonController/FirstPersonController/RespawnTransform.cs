@@ -1,0 +1,6 @@
+using UnityEngine;
+
+// Marks where the player starts and falls back to.
+public class RespawnTransform : MonoBehaviour
+{
+}

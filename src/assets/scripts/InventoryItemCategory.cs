@@ -1,0 +1,5 @@
+public enum InventoryItemCategory
+{
+    Material,
+    UpgradeModule,
+}

@@ -1,0 +1,9 @@
+public enum InventoryItemPrototypeId
+{
+    NONE,
+    Scrap,
+    Alloy,
+    Circuit,
+    HeatCoil,
+    GrowthMatrix,
+}

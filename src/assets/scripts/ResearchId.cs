@@ -1,0 +1,7 @@
+public enum ResearchId
+{
+    Base,
+    PipeVision,
+    Alchemy,
+    Biology,
+}

@@ -1,0 +1,7 @@
+public enum SectorId : sbyte
+{
+    Hub,
+    Foundry,
+    Greenhouse,
+    Archive,
+}

@@ -1,0 +1,5 @@
+public enum StatReadoutState
+{
+    Normal,
+    Warning,
+}

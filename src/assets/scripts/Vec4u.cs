@@ -1,0 +1,4 @@
+public struct Vec4u
+{
+    public uint x, y, z, w;
+}

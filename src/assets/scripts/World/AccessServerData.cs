@@ -1,0 +1,6 @@
+public struct AccessServerData
+{
+    public SectorId sector;
+    // effort-seconds applied towards the sector's next access level
+    public float progress;
+}

@@ -1,0 +1,7 @@
+public enum ConnectionPointType : byte
+{
+    Input,
+    Output,
+    HiddenIntermediateOuter,
+    HiddenIntermediateInner,
+}

@@ -1,0 +1,6 @@
+public enum PipeType : byte
+{
+    Small,
+    Normal,
+    Big,
+}

@@ -1,0 +1,5 @@
+// State that only some prototypes use.
+public struct PropData
+{
+    public AccessServerData accessServer;
+}

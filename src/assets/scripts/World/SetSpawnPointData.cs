@@ -1,0 +1,5 @@
+// Action: the local player respawns at this prop.
+public struct SetSpawnPointData
+{
+    public PropNetworkIdentifier prop;
+}
