@@ -21,7 +21,7 @@ public static unsafe class Scene
 		new GameObject("PiperMain").AddComponent<PiperMain>();
 		new GameObject("RespawnTransform").AddComponent<RespawnTransform>();
 		box(new Vector3(0, -0.5f, 0), new Vector3(100, 1, 100));
-		box(new Vector3(-20, 2.5f, 0), new Vector3(4, 1, 4)); // a low roof to crouch under
+		box(new Vector3(-20, 2.3f, 0), new Vector3(4, 1, 4)); // a low roof to crouch under
 
 		GameObject playerObject = new GameObject("Player");
 		playerObject.AddComponent<CharacterController>().center = new Vector3(0, 1, 0);

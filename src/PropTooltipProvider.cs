@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine.UIElements;
 
-// A prop: its name, whether it is satisfied, and one row per fluid connection of its nodes.
+// A prop: its name, and one row per fluid connection of its nodes with what flows there.
 public class PropTooltipProvider : TooltipProvider {
 	readonly PropHandle handle;
-	Label statusLabel;
+	readonly List<(ConnectionPointHandle point, FluidNameElement fluid)> rows = new List<(ConnectionPointHandle, FluidNameElement)>();
 
 	PropTooltipProvider(PropHandle handle) {
 		this.handle = handle;
@@ -22,13 +22,12 @@ public class PropTooltipProvider : TooltipProvider {
 		Label nameLabel = new Label { name = "prop-name", text = PropPrototypes.instance[prop->prototypeId].name };
 		nameLabel.AddToClassList("hudtext-large");
 		root.Add(nameLabel);
-		statusLabel = new Label { name = "prop-status" };
-		statusLabel.AddToClassList("hudtext");
-		root.Add(statusLabel);
+		rows.Clear();
 		for(int i = 0; i < prop->nodeCount; i++) {
 			Node* node = prop->getNode(i).p;
 			for(int j = 0; j < node->connectionPointCount; j++) {
-				ConnectionPoint* point = node->getConnectionPoint(j).p;
+				ConnectionPointHandle pointHandle = node->getConnectionPoint(j);
+				ConnectionPoint* point = pointHandle.p;
 				bool input = point->connectionType == ConnectionPointType.Input;
 				if(point->staticItemType == FluidPrototypeId.None || (!input && point->connectionType != ConnectionPointType.Output)) continue;
 				VisualElement row = new VisualElement();
@@ -38,9 +37,9 @@ public class PropTooltipProvider : TooltipProvider {
 				row.Add(direction);
 				FluidNameElement fluid = new FluidNameElement();
 				fluid.AddToClassList("hudtext");
-				fluid.SetFluid(point->staticItemType);
 				row.Add(fluid);
 				root.Add(row);
+				rows.Add((pointHandle, fluid));
 			}
 		}
 		updateTooltips(requestedTags);
@@ -48,22 +47,10 @@ public class PropTooltipProvider : TooltipProvider {
 	}
 
 	public unsafe void updateTooltips(TooltipRequestTags requestedTags) {
-		Prop* prop = PiperMain.p.game.world.tryGet(handle);
-		if((requestedTags & TooltipRequestTags.Normal) == 0 || statusLabel == null || prop == null) return;
-		bool satisfied = isSatisfied(prop);
-		statusLabel.text = satisfied ? "Satisfied" : "Not satisfied";
-		statusLabel.EnableInClassList("tooltip-unsatisfied", !satisfied);
-	}
-
-	// The pipe-vision rule: splitters always, research nodes by their research, consolidators by any node, others by node 0.
-	static unsafe bool isSatisfied(Prop* prop) {
-		if(prop->prototypeId == PropPrototypeId.BigPipeSplitter) return true;
-		if(prop->prototypeId == PropPrototypeId.ResearchNode) return PropLogic.researchNodeSatisfied(prop);
-		if(prop->prototypeId == PropPrototypeId.Consolidator) {
-			for(int i = 0; i < prop->nodeCount; i++)
-				if(prop->getNode(i).p->satisfied) return true;
-			return false;
+		if((requestedTags & TooltipRequestTags.Normal) == 0) return;
+		foreach((ConnectionPointHandle pointHandle, FluidNameElement fluid) in rows) {
+			ConnectionPoint* point = PiperMain.p.game.world.tryGet(pointHandle);
+			if(point != null) fluid.SetFluid(point->currentItemType);
 		}
-		return prop->nodeCount == 0 || prop->getNode(0).p->satisfied;
 	}
 }

@@ -131,7 +131,7 @@ namespace UnityEngine
 					float m1 = lo + (hi - lo) / 3, m2 = hi - (hi - lo) / 3;
 					if (b.SqrDistance(Vector3.Lerp(start, end, m1)) < b.SqrDistance(Vector3.Lerp(start, end, m2))) hi = m2; else lo = m1;
 				}
-				if (b.SqrDistance(Vector3.Lerp(start, end, lo)) <= radius * radius) return true;
+				if (b.SqrDistance(Vector3.Lerp(start, end, lo)) < (radius - 1e-3f) * (radius - 1e-3f)) return true; // touching is not overlapping
 			}
 			return false;
 		}

@@ -1,8 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.Rendering.RenderGraphModule;
 
 // Pipes as screen-space lines of lineWidthInPx, one instance (a 6-vertex quad) a pipe.
@@ -11,16 +8,12 @@ public class LinesBatch : IDisposable
     public int lineWidthInPx = 1;
 
     const uint PipeObjectType = 1;
-    readonly Material material = new Material(Shader.Find("Custom/PipeVisionLines"));
-    readonly List<LineData> lines = new();
-    GraphicsBuffer buffer;
-    int bufferCapacity;
-    readonly int perInstanceDataShaderId = Shader.PropertyToID("_PerInstanceData");
+    readonly InstanceBatch<LineData> batch = new InstanceBatch<LineData>("Custom/PipeVisionLines", 6);
     readonly int lineWidthShaderId = Shader.PropertyToID("_LineWidthPx");
 
     public void start()
     {
-        lines.Clear();
+        batch.start();
     }
 
     // Coloured by the pipe's fluid (the current item of its ends); ids lead back to end a.
@@ -36,40 +29,18 @@ public class LinesBatch : IDisposable
         Color32 color = new Color(c.x, c.y, c.z, 1f);
         if (dimmed)
             color = PipeVisionSelection.dim(color);
-        lines.Add(new LineData
-        {
-            a = pa->getPosition(world),
-            b = pb->getPosition(world),
-            id = new Vec4u
-            {
-                x = (uint)a.real.v,
-                y = a.real._playerIndexAndGeneration,
-                z = (uint)color.r << 24 | (uint)color.g << 16 | (uint)color.b << 8,
-                w = PipeObjectType,
-            },
-        });
+        batch.add(new LineData { a = pa->getPosition(world), b = pb->getPosition(world), id = InstanceBatch<LineData>.id(a.real, color, PipeObjectType) });
     }
 
     public void end(RasterGraphContext context)
     {
-        if (lines.Count == 0)
-            return;
-        if (bufferCapacity < lines.Capacity)
-        {
-            buffer?.Dispose();
-            buffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, lines.Capacity, Marshal.SizeOf(typeof(LineData)));
-            bufferCapacity = lines.Capacity;
-            material.SetBuffer(perInstanceDataShaderId, buffer);
-        }
-        buffer.SetData(lines, 0, 0, lines.Count);
-        material.SetFloat(lineWidthShaderId, lineWidthInPx);
-        context.cmd.DrawProcedural(Matrix4x4.identity, material, 0, MeshTopology.Triangles, 6, lines.Count);
+        batch.material.SetFloat(lineWidthShaderId, lineWidthInPx);
+        batch.end(context);
     }
 
     public void Dispose()
     {
-        UnityEngine.Object.Destroy(material);
-        buffer?.Dispose();
+        batch.Dispose();
     }
 
     struct LineData

@@ -1,9 +1,7 @@
 using UnityEngine;
 
-public unsafe struct Prop
+public struct Prop
 {
-    public const int MAX_NODES = 8;
-
     public SlabHeader slabHeader;
     public PropPrototypeId prototypeId;
     public Vector3 position;
@@ -13,23 +11,13 @@ public unsafe struct Prop
     // collectable output, up to outputCapacity
     public int storedOutput;
     public PropData data;
-    public int nodeCount;
-    fixed int nodeSlots[MAX_NODES];
-    fixed uint nodeKeys[MAX_NODES];
+    SlabRefList nodes;
 
-    public NodeHandle getNode(int i)
-    {
-        SUtil.ReleaseAssert((uint)i < (uint)nodeCount, "node index out of range");
-        return new NodeHandle { real = new SlabRef { v = nodeSlots[i], _playerIndexAndGeneration = nodeKeys[i] } };
-    }
+    public int nodeCount => nodes.count;
 
-    public void addNode(NodeHandle node)
-    {
-        SUtil.ReleaseAssert(nodeCount < MAX_NODES, "too many nodes");
-        nodeSlots[nodeCount] = node.real.v;
-        nodeKeys[nodeCount] = node.real._playerIndexAndGeneration;
-        nodeCount++;
-    }
+    public NodeHandle getNode(int i) => new NodeHandle { real = nodes.get(i) };
+
+    public void addNode(NodeHandle node) => nodes.add(node.real);
 
     public PropHandle getHandleToSelf() => new PropHandle { real = slabHeader.self };
 
