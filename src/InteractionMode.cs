@@ -5,7 +5,6 @@ using UnityEngine.UIElements;
 // The plain default mode (mode 0); other modes derive from it.
 public class InteractionMode : MonoBehaviour {
 	public float interactDistance = 5f;
-	public bool modeActive { get; private set; }
 
 	public virtual ResearchId requiredResearch => ResearchId.Base;
 	public GameHud gameHud => PiperMain.p.game.hud;
@@ -19,13 +18,9 @@ public class InteractionMode : MonoBehaviour {
 		return false;
 	}
 
-	public virtual void ActivateMode() {
-		modeActive = true;
-	}
+	public virtual void ActivateMode() { }
 
-	public virtual void DeactivateMode() {
-		modeActive = false;
-	}
+	public virtual void DeactivateMode() { }
 
 	// false: the mode has no tooltips of its own
 	public virtual bool TryOverrideTooltips(out List<VisualElement> tooltips) {

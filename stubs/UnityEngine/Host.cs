@@ -93,20 +93,16 @@ namespace UnityEngine
 
 		public static bool GetKey(KeyCode key) => held.Contains(key) || pressed.Contains(key);
 		public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
-		public static bool GetMouseButton(int button) => clicks.Contains(button) || held.Contains(KeyCode.Mouse0 + button);
 		public static bool GetMouseButtonDown(int button) => clicks.Contains(button);
 		public static float GetAxisRaw(string axis) => axes.TryGetValue(axis, out float v) ? v : 0f;
-		public static float GetAxis(string axis) => GetAxisRaw(axis);
 	}
 
 	public enum KeyCode
 	{
-		None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-		Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-		A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, Delete = 127,
-		UpArrow = 273, DownArrow, RightArrow, LeftArrow,
-		F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-		RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-		Mouse0 = 323, Mouse1, Mouse2
+		Space = 32,
+		Alpha1 = 49, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+		A = 97, D = 100, E = 101, S = 115, W = 119,
+		F8 = 289, F9,
+		RightShift = 303, LeftShift, LeftControl = 306
 	}
 }

@@ -1,6 +1,5 @@
 // Stands in for Unity's object model: Object, GameObject, Component, Transform, Behaviour, MonoBehaviour.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -8,7 +7,7 @@ using System.Reflection;
 namespace UnityEngine
 {
 	public enum FindObjectsInactive { Exclude, Include }
-	public enum FindObjectsSortMode { None, InstanceID }
+	public enum FindObjectsSortMode { None }
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 	public class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type t) => m_Type0 = t; }
@@ -20,7 +19,6 @@ namespace UnityEngine
 		static bool Alive(Object o) => o is not null && !o.destroyed;
 		public static bool operator ==(Object a, Object b) => a is null || b is null ? !Alive(a) && !Alive(b) : ReferenceEquals(a, b);
 		public static bool operator !=(Object a, Object b) => !(a == b);
-		public static implicit operator bool(Object o) => Alive(o);
 		public override bool Equals(object o) => base.Equals(o);
 		public override int GetHashCode() => base.GetHashCode();
 
@@ -48,7 +46,6 @@ namespace UnityEngine
 		public static T FindFirstObjectByType<T>(FindObjectsInactive i = FindObjectsInactive.Exclude) where T : Object => All<T>(i == FindObjectsInactive.Include).FirstOrDefault();
 		public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
 		public static T[] FindObjectsByType<T>(FindObjectsSortMode m) where T : Object => All<T>(false).ToArray();
-		public static T[] FindObjectsByType<T>(FindObjectsInactive i, FindObjectsSortMode m) where T : Object => All<T>(i == FindObjectsInactive.Include).ToArray();
 	}
 
 	public sealed class GameObject : Object
@@ -59,7 +56,7 @@ namespace UnityEngine
 		public bool activeSelf { get; private set; } = true;
 		public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-		public GameObject(string name = "New Game Object", params Type[] types)
+		public GameObject(string name, params Type[] types)
 		{
 			this.name = name;
 			transform = new Transform();
@@ -81,7 +78,6 @@ namespace UnityEngine
 		}
 		public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 		public T GetComponent<T>() => transform.GetComponent<T>();
-		public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
 
 		public void SetActive(bool value)
 		{
@@ -132,14 +128,14 @@ namespace UnityEngine
 
 	public class MonoBehaviour : Behaviour { }
 
-	public class Transform : Component, IEnumerable
+	public class Transform : Component
 	{
 		Transform _parent;
 		internal readonly List<Transform> children = new List<Transform>();
 		public Vector3 localPosition, localScale = Vector3.one;
 		public Quaternion localRotation = Quaternion.identity;
 
-		public Transform parent { get => _parent; set => SetParent(value); }
+		public Transform parent { get => _parent; }
 		public void SetParent(Transform p, bool worldPositionStays = true)
 		{
 			Vector3 pos = position; Quaternion rot = rotation;
@@ -148,9 +144,6 @@ namespace UnityEngine
 			p?.children.Add(this);
 			if (worldPositionStays) { position = pos; rotation = rot; }
 		}
-		public int childCount => children.Count;
-		public Transform GetChild(int i) => children[i];
-		public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
 		public Vector3 position
 		{
@@ -162,11 +155,10 @@ namespace UnityEngine
 			get => _parent == null ? localRotation : _parent.rotation * localRotation;
 			set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
 		}
-		public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+		public Vector3 eulerAngles { get => rotation.eulerAngles; }
 		public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 		public Vector3 forward => rotation * Vector3.forward;
 		public Vector3 right => rotation * Vector3.right;
-		public Vector3 up => rotation * Vector3.up;
 		public Matrix4x4 localToWorldMatrix
 		{
 			get
@@ -191,12 +183,11 @@ namespace UnityEngine
 		public static float time => (float)timeAsDouble;
 		public static double timeAsDouble { get; internal set; }
 		public static float unscaledTime => time;
-		public static float realtimeSinceStartup => time;
 		public static double realtimeSinceStartupAsDouble => timeAsDouble;
 		public static int frameCount { get; internal set; }
 	}
 
-	public enum CursorLockMode { None, Locked, Confined }
+	public enum CursorLockMode { None, Locked }
 	public static class Cursor
 	{
 		public static CursorLockMode lockState;

@@ -6,9 +6,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-	public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+	public enum QueryTriggerInteraction { UseGlobal, Ignore }
 	[Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
-	public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+	public enum ForceMode { Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
 	public struct RaycastHit
 	{
@@ -16,7 +16,6 @@ namespace UnityEngine
 		public float distance;
 		public Collider collider;
 		public Transform transform => collider is null ? null : collider.transform;
-		public Rigidbody rigidbody => collider?.attachedRigidbody;
 	}
 
 	public class ControllerColliderHit
@@ -51,7 +50,7 @@ namespace UnityEngine
 		public bool isKinematic;
 		public float mass = 1f;
 		public Vector3 velocity;
-		public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) =>
+		public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode) =>
 			velocity += mode switch
 			{
 				ForceMode.VelocityChange => force,
@@ -63,7 +62,6 @@ namespace UnityEngine
 
 	public static class Physics
 	{
-		public const int DefaultRaycastLayers = ~4;
 		public static Vector3 gravity = new Vector3(0, -9.81f, 0);
 		public static bool queriesHitBackfaces;
 
@@ -104,14 +102,7 @@ namespace UnityEngine
 			return hits;
 		}
 
-		public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-		{
-			List<RaycastHit> hits = Cast(ray, maxDistance, layerMask);
-			hit = hits.FirstOrDefault();
-			return hits.Count > 0;
-		}
-
-		public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+		public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
 		{
 			List<RaycastHit> hits = Cast(ray, maxDistance, layerMask);
 			int n = Math.Min(hits.Count, results.Length);
@@ -120,7 +111,7 @@ namespace UnityEngine
 		}
 
 		// The squared distance from a segment to a box is convex along the segment: ternary search.
-		public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+		public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
 		{
 			foreach (BoxCollider c in Boxes(layerMask))
 			{

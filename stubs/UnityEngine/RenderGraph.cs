@@ -6,7 +6,7 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine.Rendering.RenderGraphModule
 {
-	[Flags] public enum AccessFlags { None = 0, Read = 1, Write = 2, ReadWrite = 3 }
+	[Flags] public enum AccessFlags { Read = 1, Write = 2, ReadWrite = 3 }
 	public delegate void BaseRenderFunc<PassData, ContextType>(PassData data, ContextType context) where PassData : class, new();
 
 	public struct TextureDesc
@@ -23,7 +23,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
 	{
 		readonly RTHandle h;
 		internal TextureHandle(RTHandle h) => this.h = h;
-		public bool IsValid() => h != null;
 		public TextureDesc GetDescriptor(RenderGraph renderGraph) => new TextureDesc(h.rt.width, h.rt.height) { name = h.name };
 		public static implicit operator RTHandle(TextureHandle t) => t.h;
 		public static implicit operator Texture(TextureHandle t) => t.h?.rt;
@@ -49,14 +48,14 @@ namespace UnityEngine.Rendering.RenderGraphModule
 	public interface IBaseRenderGraphBuilder : IDisposable
 	{
 		void UseTexture(in TextureHandle input, AccessFlags flags = AccessFlags.Read);
-		void UseBuffer(in BufferHandle input, AccessFlags flags = AccessFlags.Read);
+		void UseBuffer(in BufferHandle input, AccessFlags flags);
 		void AllowPassCulling(bool value);
 		void AllowGlobalStateModification(bool value);
 	}
 	public interface IRasterRenderGraphBuilder : IBaseRenderGraphBuilder
 	{
-		void SetRenderAttachment(TextureHandle tex, int index, AccessFlags flags = AccessFlags.Write);
-		void SetRenderAttachmentDepth(TextureHandle tex, AccessFlags flags = AccessFlags.Write);
+		void SetRenderAttachment(TextureHandle tex, int index, AccessFlags flags);
+		void SetRenderAttachmentDepth(TextureHandle tex, AccessFlags flags);
 		void SetRenderFunc<PassData>(BaseRenderFunc<PassData, RasterGraphContext> renderFunc) where PassData : class, new();
 	}
 	public interface IComputeRenderGraphBuilder : IBaseRenderGraphBuilder

@@ -10,14 +10,14 @@ using UnityEngine.Rendering.RenderGraphModule;
 
 namespace UnityEngine.Rendering
 {
-	[Flags] public enum RTClearFlags { None = 0, Color = 1, Depth = 2, Stencil = 4, All = 7 }
-	public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
+	[Flags] public enum RTClearFlags { Depth = 2, All = 7 }
+	public enum CompareFunction { LessEqual = 4, Always = 8 }
 
 	public struct SubMeshDescriptor
 	{
 		public int indexStart, indexCount, baseVertex;
 		public MeshTopology topology;
-		public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles) { this = default; this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; }
+		public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology) { this = default; this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; }
 	}
 
 	public class RTHandle
@@ -27,7 +27,6 @@ namespace UnityEngine.Rendering
 		public RTHandle(RenderTexture rt) { this.rt = rt; name = rt.name; }
 		internal static RTHandle Alloc(int w, int h, string name) => new RTHandle(new RenderTexture(w, h) { name = name });
 		public void Release() => rt?.Release();
-		public static implicit operator RenderTexture(RTHandle h) => h?.rt;
 		public static implicit operator Texture(RTHandle h) => h?.rt;
 	}
 
@@ -51,7 +50,6 @@ namespace UnityEngine.Rendering
 		internal string pass;
 		internal void Rec(Material material = null, int count = 0, Mesh mesh = null, GraphicsBuffer args = null, [CallerMemberName] string kind = "") =>
 			GPU.commands.Add(new GPUCommand { kind = kind, pass = pass, material = material, mesh = mesh, args = args, count = count });
-		public void SetGlobalFloat(int id, float v) { Shader.globals[id] = v; Rec(); }
 		public void SetGlobalInt(int id, int v) { Shader.globals[id] = v; Rec(); }
 		public void SetGlobalVector(int id, Vector4 v) { Shader.globals[id] = v; Rec(); }
 		public void SetGlobalBuffer(int id, GraphicsBuffer v) { Shader.globals[id] = v; Rec(); }
@@ -59,10 +57,10 @@ namespace UnityEngine.Rendering
 
 	public class RasterCommandBuffer : BaseCommandBuffer
 	{
-		public void ClearRenderTarget(RTClearFlags flags, Color color, float depth = 1f, uint stencil = 0) => Rec();
+		public void ClearRenderTarget(RTClearFlags flags, Color color, float depth, uint stencil) => Rec();
 		public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => Rec();
 		// count: the instance count read from the indirect arguments.
-		public void DrawMeshInstancedIndirect(Mesh mesh, int submesh, Material material, int shaderPass, GraphicsBuffer args, int argsOffset = 0, MaterialPropertyBlock properties = null) =>
+		public void DrawMeshInstancedIndirect(Mesh mesh, int submesh, Material material, int shaderPass, GraphicsBuffer args, int argsOffset, MaterialPropertyBlock properties = null) =>
 			Rec(material, (int)BitConverter.ToUInt32(args.data, argsOffset + 4), mesh, args);
 		public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount, int instanceCount = 1, MaterialPropertyBlock properties = null) =>
 			Rec(material, instanceCount);
@@ -135,7 +133,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-	public enum RenderPassEvent { BeforeRendering = 0, BeforeRenderingOpaques = 250, AfterRenderingOpaques = 300, AfterRenderingTransparents = 500, AfterRenderingPostProcessing = 600, AfterRendering = 1000 }
+	public enum RenderPassEvent { AfterRendering = 1000 }
 
 	public abstract class ScriptableRenderPass
 	{
@@ -190,9 +188,7 @@ namespace Unity.Collections
 	{
 		readonly T[] a;
 		internal NativeArray(T[] a) => this.a = a;
-		public int Length => a?.Length ?? 0;
-		public T this[int i] { get => a[i]; set => a[i] = value; }
-		public T[] ToArray() => (T[])a.Clone();
+		public T this[int i] { get => a[i]; }
 		public void Dispose() { }
 	}
 }

@@ -10,9 +10,9 @@ using UnityEngine.Rendering.Universal;
 
 namespace UnityEngine
 {
-	public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-	public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-	public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, ARGBFloat = 11, RFloat = 14 }
+	public enum MeshTopology { Triangles = 0 }
+	public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+	public enum RenderTextureFormat { ARGB32 = 0, ARGBFloat = 11 }
 
 	public class GPUCommand
 	{
@@ -62,8 +62,6 @@ namespace UnityEngine
 		public static int PropertyToID(string name) => ids.TryGetValue(name, out int id) ? id : ids[name] = ids.Count + 1;
 		public static void SetGlobalFloat(int id, float v) => globals[id] = v;
 		public static void SetGlobalFloat(string name, float v) => globals[PropertyToID(name)] = v;
-		public static float GetGlobalFloat(int id) => globals.TryGetValue(id, out object v) && v is float f ? f : 0f;
-		public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
 	}
 
 	public class ComputeShader : Object
@@ -79,11 +77,8 @@ namespace UnityEngine
 		public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
 		T Get<T>(int id) => props.TryGetValue(id, out object v) && v is T t ? t : default;
 		public void SetFloat(int id, float v) => props[id] = v;
-		public void SetFloat(string n, float v) => props[Shader.PropertyToID(n)] = v;
-		public float GetFloat(int id) => Get<float>(id);
 		public float GetFloat(string n) => Get<float>(Shader.PropertyToID(n));
 		public void SetBuffer(int id, GraphicsBuffer v) => props[id] = v;
-		public GraphicsBuffer GetBuffer(int id) => Get<GraphicsBuffer>(id);
 		public GraphicsBuffer GetBuffer(string n) => Get<GraphicsBuffer>(Shader.PropertyToID(n));
 	}
 
@@ -97,7 +92,7 @@ namespace UnityEngine
 
 	public class GraphicsBuffer : IDisposable
 	{
-		[Flags] public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32, IndirectArguments = 256 }
+		[Flags] public enum Target { Structured = 16, IndirectArguments = 256 }
 		public struct IndirectDrawIndexedArgs
 		{
 			public const int size = 20;
@@ -126,7 +121,7 @@ namespace UnityEngine
 		int[] indices = new int[0];
 		MeshTopology topology;
 		public Bounds bounds;
-		public Vector3[] vertices { get => _vertices; set { _vertices = value; RecalculateBounds(); } }
+		public Vector3[] vertices { set { _vertices = value; RecalculateBounds(); } }
 		public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
 		public void SetIndices(List<int> i, MeshTopology t, int submesh) { indices = i.ToArray(); topology = t; }
 		public SubMeshDescriptor GetSubMesh(int i) => new SubMeshDescriptor(0, indices.Length, topology);
@@ -149,7 +144,7 @@ namespace UnityEngine
 		public int width, height, depthBufferBits, msaaSamples;
 		public RenderTextureFormat colorFormat;
 		public bool sRGB, useMipMap, autoGenerateMips, enableRandomWrite;
-		public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat = RenderTextureFormat.ARGB32, int depthBufferBits = 0)
+		public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits = 0)
 		{
 			this = default;
 			this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits; msaaSamples = 1;
@@ -196,5 +191,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Experimental.Rendering
 {
-	public enum GraphicsFormat { None = 0, R32_SFloat = 49, R32G32B32A32_SFloat = 52, R32G32B32A32_UInt = 74, D32_SFloat = 94 }
+	public enum GraphicsFormat { R32_SFloat = 49, R32G32B32A32_UInt = 74, D32_SFloat = 94 }
 }

@@ -19,10 +19,8 @@ namespace UnityEngine
 
 	public class AudioSource : Behaviour
 	{
-		public AudioClip clip;
-		public float volume = 1f;
 		public readonly List<AudioClip> played = new List<AudioClip>();
-		public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => played.Add(clip);
+		public void PlayOneShot(AudioClip clip, float volumeScale) => played.Add(clip);
 	}
 
 	public static class Resources

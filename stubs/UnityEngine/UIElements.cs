@@ -19,8 +19,8 @@ namespace UnityEngine.UIElements
 		public override int GetHashCode() => value.GetHashCode();
 	}
 	public struct StyleFloat { public float value; public static implicit operator StyleFloat(float v) => new StyleFloat { value = v }; }
-	public struct Length { public float value; public Length(float v) => value = v; }
-	public struct StyleLength { public Length value; public static implicit operator StyleLength(float v) => new StyleLength { value = new Length(v) }; }
+	public struct Length { public float value; }
+	public struct StyleLength { public Length value; }
 	public struct StyleColor { public Color value; public static implicit operator StyleColor(Color v) => new StyleColor { value = v }; }
 
 	public class IStyle
@@ -28,7 +28,7 @@ namespace UnityEngine.UIElements
 		public StyleEnum<DisplayStyle> display;
 		public StyleFloat opacity = 1f;
 		public StyleLength width, height;
-		public StyleColor color, backgroundColor, unityBackgroundImageTintColor;
+		public StyleColor color, backgroundColor;
 	}
 	public struct IResolvedStyle { public float width, height; }
 
@@ -79,9 +79,7 @@ namespace UnityEngine.UIElements
 	public class Label : TextElement
 	{
 		public Label() { }
-		public Label(string text) => this.text = text;
 	}
-	public class Image : VisualElement { public Sprite sprite; public Texture image; }
 
 	public class UIDocument : MonoBehaviour { public VisualElement rootVisualElement { get; } = new VisualElement(); }
 	public class UxmlFactory<T> where T : VisualElement, new() { }
@@ -90,7 +88,6 @@ namespace UnityEngine.UIElements
 	{
 		float deg;
 		public static Angle Degrees(float v) => new Angle { deg = v };
-		public float ToDegrees() => deg;
 		public override string ToString() => deg + "deg";
 	}
 

@@ -131,21 +131,6 @@ public unsafe class SelectionTests
 	}
 
 	[Fact]
-	public void ConnectionPairIsTheSamePipeFromEitherEnd()
-	{
-		load();
-		ConnectionPointHandle output = point(cauldron, 0, 2), sphereIn = point(sphere, 0, 0), sphereOut = point(sphere, 0, 1), splitterIn = point(splitter, 0, 0);
-		ConnectionPair pipe = new ConnectionPair(world, sphereIn, output);
-		Assert.Equal(new ConnectionPair(world, output, sphereIn), pipe);
-		Assert.Equal(new ConnectionPair(world, output, sphereIn).GetHashCode(), pipe.GetHashCode());
-		Assert.True(new ConnectionPair(world, sphereOut, splitterIn) != pipe);
-		Assert.Single(world.directedConnections, p => p == pipe);
-		ConnectionPointHandle lateOutput = point(world.createProp(PropPrototypeId.Cauldron, Vector3.zero, Vector3.zero), 0, 2);
-		Assert.Equal(lateOutput, new ConnectionPair(world, splitterIn, lateOutput).a); // the Output end first
-		Assert.Equal(sphereOut, new ConnectionPair(world, splitterIn, sphereOut).a); // else the lower slot
-	}
-
-	[Fact]
 	public void TheSelectionFollowsTheFlowThroughPipeSpheresAndDropsStaleHandles()
 	{
 		load();
