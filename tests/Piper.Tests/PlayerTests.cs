@@ -7,6 +7,7 @@ public class PlayerTests
 	static FirstPersonController p => Scene.player;
 	static Vector3 at => Scene.player.transform.position;
 	static string hud => Scene.text(Scene.hud);
+	static float eyes => PiperMain.p.game.screenEffects.eyeCloseIntensity;
 
 	static void awake()
 	{
@@ -127,9 +128,12 @@ public class PlayerTests
 	public void FallingBelowTheWorldWakesUpAtTheSpawnPointAndRecordsIt()
 	{
 		awake();
+		pipeVision();
 		Scene.world.data.players.get(0).spawnPoint = Scene.cryopod;
-		p.teleport(new Vector3(0, -250, 0));
-		Scene.frames(1);
+		p.setPosition(new Vector3(0, -250, 0));
+		for (int i = 0; i < 60 && at.y < -1; i++) UnityHost.Frame();
+		for (int i = 0; i < 60; i++, UnityHost.Frame()) Assert.Equal(1f, eyes);
+		Assert.False(Scene.pipeVision.enabled);
 		Assert.Equal("Press E to wake up", hud);
 		near(new Vector3(11.5f, 0, 40), at);
 		near(new Vector3(11.5f, 0, 40), Scene.world.data.players.get(0).position);
@@ -155,7 +159,8 @@ public class PlayerTests
 		p.teleportViaPad(new Vector3(0, 0, 30));
 		Scene.frames(0.2f);
 		near(Vector3.zero, at);
-		Scene.frames(0.1f);
+		for (int i = 0; i < 10 && at.z < 1; i++) UnityHost.Frame();
+		Assert.Equal(1f, eyes);
 		near(new Vector3(0, 0, 30), at);
 		Scene.frames(0.5f);
 		Assert.True(at.z > 31);

@@ -65,6 +65,7 @@ public class TeleportEffectsDirector : MonoBehaviour
 	void Update()
 	{
 		ScreenEffects effects = PiperMain.p.game.screenEffects;
+		bool timedStepRan = false;
 		while (steps.Count > 0)
 		{
 			var (step, seconds, call) = steps.Peek();
@@ -75,10 +76,18 @@ public class TeleportEffectsDirector : MonoBehaviour
 			}
 			if (step == Step.Confirm && !Input.GetKeyDown(confirmKey))
 			{
+				// the eyes stay closed while the prompt waits, whatever a callback set
+				effects.SetEyeCloseIntensity(1f);
 				return;
 			}
 			if (step == Step.Close || step == Step.Open)
 			{
+				// one timed step a frame: the frame that ends a close reads 1, the open starts on the next
+				if (timedStepRan)
+				{
+					return;
+				}
+				timedStepRan = true;
 				elapsed += Time.deltaTime;
 				float t = Mathf.Clamp01(elapsed / seconds);
 				effects.SetEyeCloseIntensity(step == Step.Close ? Mathf.Max(t, effects.eyeCloseIntensity) : 1f - t);
