@@ -66,6 +66,11 @@ public class PlayerTests
 		int heard = sound.played.Count;
 		Input.SetAxis("Mouse X", 45);
 		UnityHost.Frame();
+		Input.SetAxis("Mouse Y", 50);
+		UnityHost.Frame();
+		Assert.Equal(10, p.currentEulerAngle.y);
+		Input.SetAxis("Mouse Y", -40);
+		UnityHost.Frame();
 		Input.Hold(KeyCode.W);
 		Scene.frames(1);
 		Input.Hold(KeyCode.W, false);

@@ -369,12 +369,12 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
                 Quaternion rotation = Quaternion.Euler(0, localPlayer.characterCamera.transform.eulerAngles.y, 0);
                 Matrix4x4 localToWorld = Matrix4x4.TRS(localPlayer.realPosition, rotation, Vector3.one);
                 if (!playerMarkerBounds.Contains(localToWorld.inverse.MultiplyPoint3x4(camera.transform.position)))
-                    playerMarkerBatch.add((uint)i, 0, localToWorld, bodyColor, otherColor);
+                    playerMarkerBatch.add((uint)i, 0, localToWorld, bodyColor, localColor);
             }
             else if (PiperMain.p.game.networkManager.isPlayerOnline(player.id))
             {
                 Quaternion rotation = Quaternion.Euler(0, player.rotation.y, 0);
-                playerMarkerBatch.add((uint)i, 0, Matrix4x4.TRS(player.position, rotation, Vector3.one), bodyColor, localColor);
+                playerMarkerBatch.add((uint)i, 0, Matrix4x4.TRS(player.position, rotation, Vector3.one), bodyColor, otherColor);
             }
         }
     }
@@ -665,6 +665,8 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
         connectionPointSphereBatch.Dispose();
         wireframeResolve.Dispose();
         onTopWireframeResolve.Dispose();
+        UnityEngine.Object.Destroy(resolveColorsMaterial);
+        UnityEngine.Object.Destroy(onTopDepthMarkMaterial);
         playerMarkerBatch?.Dispose();
         foreach (var entry in onTopWireframeBatches) entry.Value.Dispose();
         foreach (var entry in onTopWireframeBoxBatches) entry.Value.Dispose();

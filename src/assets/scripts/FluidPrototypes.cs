@@ -59,7 +59,7 @@ public class FluidPrototypes
             new FluidPrototype(FluidPrototypeId.Chunks, color: new Vec3f(1, 0.537f, 0)) { englishName = "Chunks", hudColor = new Color(1, 0.537f, 0) },
             new FluidPrototype(FluidPrototypeId.Gel, color: new Vec3f(1, 0.655f, 0)) { englishName = "Gel", hudColor = new Color(1, 0.655f, 0) },
             new FluidPrototype(FluidPrototypeId.Filament, color: new Vec3f(1, 0.718f, 0.184f)) { englishName = "Filament", hudColor = new Color(1, 0.718f, 0.184f) },
-            new FluidPrototype(FluidPrototypeId.Nanites, color: new Vec3f(0f, 0.82f, 0.05f)) { englishName = "Nanites", glassWidth = 0.04f, emissionMod = 3, hudColor = new Color(0.153f, 0.831f, 0.737f) },
+            new FluidPrototype(FluidPrototypeId.Nanites, color: new Vec3f(0f, 0.82f, 0.05f)) { englishName = "Nanites", glassWidth = 0.04f, emissionMod = 3, hudColor = new Color(0f, 0.82f, 0.05f) },
             new FluidPrototype(FluidPrototypeId.Endo, color: new Vec3f(0.039f, 0.07f, 0.741f)) { englishName = "Endo", hudColor = new Color(0.039f, 0.07f, 0.741f) },
             new FluidPrototype(FluidPrototypeId.Exo, color: new Vec3f(1, 0.027f, 0)) { englishName = "Exo", hudColor = new Color(1, 0.027f, 0) },
             new FluidPrototype(FluidPrototypeId.DataA, color: new Vec3f(0.5f, 0.9f, 1)) { englishName = "Data", hudColor = new Color(0.5f, 0.9f, 1) },

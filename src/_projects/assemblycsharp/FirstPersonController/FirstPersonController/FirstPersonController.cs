@@ -201,7 +201,7 @@ public class FirstPersonController : MonoBehaviour
 	{
 		currentEulerAngle += angle;
 		currentEulerAngle.x = clampDegrees(currentEulerAngle.x);
-		currentEulerAngle.y = clampDegrees(currentEulerAngle.y);
+		currentEulerAngle.y = clampDegrees(Math.Max(currentEulerAngle.y, 0f));
 		currentEulerAngle.y = Math.Min(Math.Max(currentEulerAngle.y, STICK_TO_GROUND_FORCE), 180f - STICK_TO_GROUND_FORCE);
 	}
 
