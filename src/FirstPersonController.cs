@@ -242,20 +242,20 @@ public class FirstPersonController : MonoBehaviour
 		}
 		moveDirectionInput.Normalize();
 
-		Vector3 gravityApplied = characterCamera.transform.forward * moveDirectionInput.y + characterCamera.transform.right * moveDirectionInput.x;
+		Vector3 moveDirection = characterCamera.transform.forward * moveDirectionInput.y + characterCamera.transform.right * moveDirectionInput.x;
 
 		if (noclip)
 		{
 			characterController.detectCollisions = false;
 			if (Input.GetKey(KeyCode.Space))
 			{
-				gravityApplied += Vector3.up;
+				moveDirection += Vector3.up;
 			}
 			if (Input.GetKey(KeyCode.LeftControl))
 			{
-				gravityApplied += Vector3.down;
+				moveDirection += Vector3.down;
 			}
-			movementVector = gravityApplied * moveSpeed;
+			movementVector = moveDirection * moveSpeed;
 			walking = false;
 			lastCollisionFlags = CollisionFlags.None;
 			transform.position += movementVector * deltaTime;
@@ -265,8 +265,8 @@ public class FirstPersonController : MonoBehaviour
 			characterController.detectCollisions = true;
 			float crouchT = updateCrouch(deltaTime);
 			float currentMoveSpeed = moveSpeed * crouchT;
-			movementVector.x = gravityApplied.x * currentMoveSpeed;
-			movementVector.z = gravityApplied.z * currentMoveSpeed;
+			movementVector.x = moveDirection.x * currentMoveSpeed;
+			movementVector.z = moveDirection.z * currentMoveSpeed;
 			if (characterController.isGrounded)
 			{
 				movementVector.y = -STICK_TO_GROUND_FORCE;
@@ -441,9 +441,9 @@ public class FirstPersonController : MonoBehaviour
 
 	public void computeLookDownAtFromBehind(Vector3 playerPosition, float height, float distanceBehind, Vector3 lookTarget, out Vector3 controllerPosition, out Vector2 angles)
 	{
-		Vector3 back = Quaternion.Euler(0f, currentEulerAngle.x, 0f) * Vector3.forward;
+		Vector3 forward = Quaternion.Euler(0f, currentEulerAngle.x, 0f) * Vector3.forward;
 
-		Vector3 eyePosition = playerPosition + Vector3.up * height - (back * distanceBehind);
+		Vector3 eyePosition = playerPosition + Vector3.up * height - (forward * distanceBehind);
 		controllerPosition = eyePosition - characterCamera.transform.localPosition;
 
 		Vector3 toTarget = lookTarget - eyePosition;
@@ -592,13 +592,12 @@ public class FirstPersonController : MonoBehaviour
 		Transform spawn = FindObjectOfType<RespawnTransform>().transform;
 		Vector3 spawnPosition = spawn.position;
 		World world = PiperMain.p.game.world;
-		var player = world.data.players;
-		int playerIndex = player.indexOf(PiperMain.p.game.playerId);
+		var players = world.data.players;
+		int playerIndex = players.indexOf(PiperMain.p.game.playerId);
 		if (playerIndex != -1)
 		{
-			var playerData = player.get(playerIndex);
-			var propId = playerData.spawnPoint;
-			Prop* prop = world.tryGet(propId);
+			var playerData = players.get(playerIndex);
+			Prop* prop = world.tryGet(playerData.spawnPoint);
 			if (prop != null)
 			{
 				spawnPosition = PipeVisionInteractionMode.getTeleportTarget(prop);

@@ -194,7 +194,7 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
         ConnectionPointHandle newLookingAtConnectionPoint = ConnectionPointHandle.Null;
         int newLookingAtPlayerIndex = -1;
         Vector3 newLookingAtWorldPos = Vector3.zero;
-        float closestPipeDistance = float.MaxValue;
+        float closestSqrDistance = float.MaxValue;
 
         for (int y = 0; y < request.height; y++)
             for (int x = 0; x < request.width; x++)
@@ -216,10 +216,10 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
                         continue;
 
                     float sqrDist = (new Vector2(x, y) - centerPx).sqrMagnitude;
-                    if (!(sqrDist < closestPipeDistance && sqrDist <= (tooltipSelectRadiusPx * tooltipSelectRadiusPx)))
+                    if (!(sqrDist < closestSqrDistance && sqrDist <= (tooltipSelectRadiusPx * tooltipSelectRadiusPx)))
                         continue;
 
-                    closestPipeDistance = sqrDist;
+                    closestSqrDistance = sqrDist;
                     newLookingAtPlayerIndex = -1;
                     newLookingAtPipe = new ConnectionPair(PiperMain.p.game.world, cpHandle, cpHandle.p->connectedTo);
                     newLookingAtWorldPos = pixelToWorld(x, y, v.w);
@@ -235,10 +235,10 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
                         continue;
 
                     float sqrDist = (new Vector2(x, y) - centerPx).sqrMagnitude;
-                    if (!(sqrDist < closestPipeDistance && sqrDist <= (tooltipSelectRadiusPx * tooltipSelectRadiusPx)))
+                    if (!(sqrDist < closestSqrDistance && sqrDist <= (tooltipSelectRadiusPx * tooltipSelectRadiusPx)))
                         continue;
 
-                    closestPipeDistance = sqrDist;
+                    closestSqrDistance = sqrDist;
                     newLookingAtPlayerIndex = -1;
                     newLookingAtProp = propHandle;
                     newLookingAtPipe = ConnectionPair.Null;
@@ -248,10 +248,10 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
                 else if (type == PlayerObjectType)
                 {
                     float sqrDist = (new Vector2(x, y) - centerPx).sqrMagnitude;
-                    if (!(sqrDist < closestPipeDistance && sqrDist <= (tooltipSelectRadiusPx * tooltipSelectRadiusPx)))
+                    if (!(sqrDist < closestSqrDistance && sqrDist <= (tooltipSelectRadiusPx * tooltipSelectRadiusPx)))
                         continue;
 
-                    closestPipeDistance = sqrDist;
+                    closestSqrDistance = sqrDist;
                     newLookingAtPlayerIndex = (int)v.x;
                     newLookingAtProp = PropHandle.Null;
                     newLookingAtPipe = ConnectionPair.Null;
@@ -267,10 +267,10 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
                         continue;
 
                     float sqrDist = (new Vector2(x, y) - centerPx).sqrMagnitude;
-                    if (!(sqrDist < closestPipeDistance && sqrDist <= (tooltipSelectRadiusPx * tooltipSelectRadiusPx)))
+                    if (!(sqrDist < closestSqrDistance && sqrDist <= (tooltipSelectRadiusPx * tooltipSelectRadiusPx)))
                         continue;
 
-                    closestPipeDistance = sqrDist;
+                    closestSqrDistance = sqrDist;
                     newLookingAtPlayerIndex = -1;
                     newLookingAtProp = PropHandle.Null;
                     newLookingAtPipe = ConnectionPair.Null;

@@ -78,8 +78,8 @@ public class ScannerPointsCompute : System.IDisposable
     {
         batch.uploadDirty(ranges);
 
-        var halfwayMS = cameraData.targetTexture != null;
-        var viewProj = GL.GetGPUProjectionMatrix(cameraData.GetProjectionMatrix(), halfwayMS) * cameraData.GetViewMatrix();
+        var renderIntoTexture = cameraData.targetTexture != null;
+        var viewProj = GL.GetGPUProjectionMatrix(cameraData.GetProjectionMatrix(), renderIntoTexture) * cameraData.GetViewMatrix();
         var reversedZ = SystemInfo.usesReversedZBuffer;
         // The clear value is the farthest depth under the current depth
         // convention.

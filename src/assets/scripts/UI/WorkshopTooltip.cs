@@ -190,7 +190,7 @@ public class WorkshopTooltip : TooltipElement
         {
             if (conn.staticItemType == FluidPrototypeId.None)
                 continue;
-            // Only Input and Back connections are counted.
+            // Only Input and Output connections are counted.
             bool isInput = conn.connectionType == ConnectionPointType.Input;
             bool isOutput = conn.connectionType == ConnectionPointType.Output;
             if (!isInput && !isOutput)
