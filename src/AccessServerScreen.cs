@@ -105,11 +105,11 @@ public class AccessServerScreen : ScreenController
         int level = world.getSectorAccessLevel(sector);
 
         // Header always reflects the current and next levels.
-        sectorLabel.text = level >= 7
-            ? $"{Constants.sectorNames[(sbyte)sector]} — Level {level} / 7"
+        sectorLabel.text = level >= Constants.ACCESS_LEVELS
+            ? $"{Constants.sectorNames[(sbyte)sector]} — Level {level} / {Constants.ACCESS_LEVELS}"
             : $"{Constants.sectorNames[(sbyte)sector]} — Level {level} → {level + 1}";
 
-        bool complete = level >= 7;
+        bool complete = level >= Constants.ACCESS_LEVELS;
         buildingView.style.display = complete ? DisplayStyle.None : DisplayStyle.Flex;
         completeView.style.display = complete ? DisplayStyle.Flex : DisplayStyle.None;
         if (complete) return;

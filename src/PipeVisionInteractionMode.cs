@@ -93,7 +93,7 @@ public class PipeVisionInteractionMode : InteractionMode {
 			float revealSpeedScale = Mathf.Max(1f, revealDepth / 100f);
 			float nextRevealDepth = revealDepth + revealSpeed * revealSpeedScale * Time.deltaTime;
 			if(nextRevealDepth >= pipeVision.GetComponent<Camera>().farClipPlane) {
-				nextRevealDepth = 1e9f;
+				nextRevealDepth = PipeVisionRenderPass.NoReveal;
 				phase = Phase.Done;
             }
 			pipeVision.renderPass.revealDepth = nextRevealDepth;
@@ -429,7 +429,7 @@ public class PipeVisionInteractionMode : InteractionMode {
 		if(pipeVision.renderPass != null) {
 			pipeVision.renderPass.selectedProp = PropHandle.Null;
 			pipeVision.renderPass.selectedPipe = ConnectionPair.Null;
-            pipeVision.renderPass.revealDepth = 1e9f;
+            pipeVision.renderPass.revealDepth = PipeVisionRenderPass.NoReveal;
         }
 		Shader.SetGlobalFloat("_PipeVisionDim", 0f);
 		pipeVision.enabled = false;

@@ -5,7 +5,7 @@ using UnityEngine.Rendering.RenderGraphModule;
 // Connection points as camera-facing spheres: radius in metres, never smaller than pxMin pixels.
 public class ConnectionPointSphereBatch : IDisposable
 {
-    const uint ConnectionPointObjectType = 3;
+    public const uint ConnectionPointObjectType = 3;
     readonly InstanceBatch<SphereData> batch = new InstanceBatch<SphereData>("Custom/PipeVisionSpheres", 6);
 
     public void start()

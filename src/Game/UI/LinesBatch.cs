@@ -7,7 +7,7 @@ public class LinesBatch : IDisposable
 {
     public int lineWidthInPx = 1;
 
-    const uint PipeObjectType = 1;
+    public const uint PipeObjectType = 1;
     readonly InstanceBatch<LineData> batch = new InstanceBatch<LineData>("Custom/PipeVisionLines", 6);
     readonly int lineWidthShaderId = Shader.PropertyToID("_LineWidthPx");
 

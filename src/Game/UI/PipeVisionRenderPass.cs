@@ -207,7 +207,7 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
                 if (depth > revealDepth)
                     continue;
 
-                if (type == 1u)
+                if (type == LinesBatch.PipeObjectType)
                 {
                     ConnectionPointHandle cpHandle = default;
                     cpHandle.real.v = (int)v.x;
@@ -258,7 +258,7 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
                     newLookingAtConnectionPoint = ConnectionPointHandle.Null;
                     newLookingAtWorldPos = pixelToWorld(x, y, v.w);
                 }
-                else if (type == 3u)
+                else if (type == ConnectionPointSphereBatch.ConnectionPointObjectType)
                 {
                     ConnectionPointHandle cpHandle = default;
                     cpHandle.real.v = (int)v.x;
@@ -304,11 +304,11 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
 
     unsafe void recordScannerPoints(RenderGraph renderGraph, UniversalResourceData resourceData, UniversalCameraData cameraData, TextureHandle pipesDepthHandle)
     {
-        ScannerDrawRanges range = scannerPointsPrebake.stepFill(camera.transform.position, scannerPointsBatch.points, 300000, out int wanted);
-        if (wanted > 300000 && !warnedAboutPointOverflow)
+        ScannerDrawRanges range = scannerPointsPrebake.stepFill(camera.transform.position, scannerPointsBatch.points, ScannerPointsBatch.SweepCapacity, out int wanted);
+        if (wanted > ScannerPointsBatch.SweepCapacity && !warnedAboutPointOverflow)
         {
             warnedAboutPointOverflow = true;
-            Debug.LogWarning("Scanner points: wanted " + wanted + " but buffer holds " + 300000 + ", scaling down");
+            Debug.LogWarning("Scanner points: wanted " + wanted + " but buffer holds " + ScannerPointsBatch.SweepCapacity + ", scaling down");
         }
 
         if (liveScannerPointsEnabled)
@@ -359,7 +359,7 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
         Color32 otherColor = Color.white;
         Color32 localColor = Color.yellow;
         FirstPersonController localPlayer = PiperMain.p.game.playerObject;
-        for (int i = 0; i < 32; i++)
+        for (int i = 0; i < Constants.MAX_PLAYERS; i++)
         {
             PlayerData player = PiperMain.p.game.world.data.players.get(i);
             if (player.id.Equals(NetUid.Empty))
@@ -428,7 +428,6 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
         foreach (var entry in wireframeBatches) entry.Value.start();
         foreach (var entry in onTopWireframeBoxBatches) entry.Value.start();
         foreach (var entry in onTopWireframeBatches) entry.Value.start();
-        bool onTopShift = shiftHeld; // Teleport Pad/Cryopod shift hold goes to the on-top passes
         connectionPointSphereBatch.start();
         if (playerMarkerBatch != null)
         {
@@ -478,7 +477,7 @@ public class PipeVisionRenderPass : ScriptableRenderPass, IDisposable
             WireframeBatch batch = null;
 
             // With shift held, Teleport Pad/Cryopod go to the on-top passes.
-            bool onTop = onTopShift && (prop->prototypeId == PropPrototypeId.TeleportPad || prop->prototypeId == PropPrototypeId.Cryopod);
+            bool onTop = shiftHeld && (prop->prototypeId == PropPrototypeId.TeleportPad || prop->prototypeId == PropPrototypeId.Cryopod);
             var wireframes = onTop ? onTopWireframeBatches : wireframeBatches;
             var wireframeBoxes = onTop ? onTopWireframeBoxBatches : wireframeBoxBatches;
 

@@ -69,12 +69,12 @@ public class FluidPrototypes
             new FluidPrototype(FluidPrototypeId.Boost, color: new Vec3f(1, 0.35f, 0.35f)) { englishName = "Boost", hudColor = new Color(1, 0.6f, 0.6f) },
             new FluidPrototype(FluidPrototypeId.FixFoam, color: new Vec3f(1, 1, 1)) { englishName = "FixFoam", hudColor = new Color(0.95f, 0.95f, 0.85f) },
         };
-        int lastPrototypeId = Enum.GetValues(typeof(FluidPrototypeId)).Cast<FluidPrototypeId>().Select(x => (int)(byte)x).Max();
+        int lastPrototypeId = Enum.GetValues(typeof(FluidPrototypeId)).Cast<FluidPrototypeId>().Select(x => (int)x).Max();
         this.fluidPrototypes = new FluidPrototype[lastPrototypeId + 1];
         foreach (FluidPrototype prototype in prototypes)
         {
-            SUtil.ReleaseAssert(this.fluidPrototypes[(int)(byte)prototype.id] == null, "");
-            this.fluidPrototypes[(int)(byte)prototype.id] = prototype;
+            SUtil.ReleaseAssert(this.fluidPrototypes[(int)prototype.id] == null, "");
+            this.fluidPrototypes[(int)prototype.id] = prototype;
         }
         for (byte prototypeId = 0; prototypeId <= lastPrototypeId; prototypeId++)
         {
@@ -87,6 +87,6 @@ public class FluidPrototypes
 
     public FluidPrototype this[FluidPrototypeId id]
     {
-        get { return this.fluidPrototypes[(int)(byte)id]; }
+        get { return this.fluidPrototypes[(int)id]; }
     }
 }

@@ -157,7 +157,7 @@ public class ScannerPointsCompute : System.IDisposable
         cmd.SetComputeFloatParam(cs, pointSizeId, data.pointSize);
         cmd.SetComputeMatrixParam(cs, viewProjId, data.viewProj);
         cmd.SetComputeVectorParam(cs, cameraPosId, data.cameraPos);
-        cmd.SetComputeFloatParam(cs, maxDistanceId, 100f);
+        cmd.SetComputeFloatParam(cs, maxDistanceId, ScannerPointsPrebake.MAX_DISTANCE);
         cmd.SetComputeFloatParam(cs, revealDepthId, data.revealDepth);
 
         cmd.SetComputeBufferParam(cs, data.clearKernel, depthBufId, data.depthBuf);
