@@ -322,7 +322,7 @@ public class PipeVisionInteractionMode : InteractionMode {
 		}
 
 		List<KeyValuePair<PropPrototypeId, int>> sortedCounts = new List<KeyValuePair<PropPrototypeId, int>>(propCounts);
-		sortedCounts.Sort((x, y) => x.Value == y.Value ? ((byte)x.Key).CompareTo((byte)y.Key) : y.Value.CompareTo(x.Value));
+		sortedCounts.Sort((x, y) => x.Value == y.Value ? x.Key.CompareTo(y.Key) : y.Value.CompareTo(x.Value));
 
 		summaryLines.Clear();
 		summaryLines.Add($"{totalPipeLengthMeters:F1}m of pipe");
